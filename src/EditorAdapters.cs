@@ -288,7 +288,7 @@ namespace VABActionGroups
             BaseEvent editorEvent, DeploymentState target, KSPActionGroup group)
         {
             // Relies on CheckRoute having returned a non-null event for this route.
-            if (rule.Route == PreviewRoute.Event)
+            if (rule.Route == PreviewRoute.EditorEvent)
             {
                 editorEvent.Invoke();
                 return;
@@ -297,9 +297,9 @@ namespace VABActionGroups
             var toggle = extend ? KSPActionType.Activate : KSPActionType.Deactivate;
             if (rule.Route == PreviewRoute.Direct)
             {
-                // AmbiguousToggle sends Toggle. Otherwise Activate is sent for Extended and
+                // A Toggle direction sends Toggle. Otherwise Activate is sent for Extended and
                 // Deactivate for any other target.
-                var type = rule.Direction == PreviewRoute.AmbiguousToggle
+                var type = rule.Direction == PreviewDirection.Toggle
                     ? KSPActionType.Toggle : toggle;
                 binding.Action.Invoke(new KSPActionParam(group, type));
             }
