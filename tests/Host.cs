@@ -48,6 +48,15 @@ namespace VABActionGroups.Tests
             return module;
         }
 
+        /// <summary>Clicks a group's run button (Execute or Test); the mode bar's button comes first.</summary>
+        internal static void Run(KSPActionGroup group, string mode = "Execute") =>
+            Game.Click(mode, 1 + System.Array.IndexOf(EditorCraft.Groups, group));
+
+        /// <summary>The previews that the window would describe for a group of this craft.</summary>
+        internal static string[] Plan(ShipConstruct ship, KSPActionGroup group, int set = 0) =>
+            EditorPreview.Plan(EditorCraft.Read(ship, set), group, new CompatibilityRules(), (address, direction) => direction)
+                .Select(EditorPreview.Describe).ToArray();
+
         internal static Part Light(float height = 0f)
         {
             var part = Part("Spotlight", height);
