@@ -112,6 +112,7 @@ namespace VABActionGroups.Tests
             Assert.True(Host.Shows("1 unknown"));
             Game.Click("Custom 08");
             Assert.True(Host.Shows("Last run · Unknown. The craft changed before the result could be verified."));
+            Game.Frames(3);
             Host.Run(KSPActionGroup.Custom09);
             Game.Undo();
             Game.Frame();

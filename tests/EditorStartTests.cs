@@ -28,11 +28,10 @@ namespace VABActionGroups.Tests
             Host.Open(Host.Light());
             Assert.True(Host.Shows("VAB Action Groups - Test your Action Groups in the VAB!"));
             Assert.True(Host.Shows("Basic Guide"));
-            var rows = Game.WindowText().Where(line => line.StartsWith("[Stage]") || line.StartsWith("[Custom")).ToList();
-            Assert.Equal("[Stage]  0  (Execute)", rows.First());
-            Assert.StartsWith("[Custom 10]  0", rows.Last());
-            Assert.Equal(11, rows.Count);
-            Assert.Equal("[Light]  1  [Execute]", Host.Line("[Light]"));
+            var names = "Stage Gear Light RCS SAS Brakes Abort".Split(' ').Concat(Enumerable.Range(1, 10).Select(i => $"Custom {i:00}"));
+            Assert.Equal(names.Select(name => $"[{name}]  {(name == "Light" ? 1 : 0)}"),
+                Game.WindowText().Where(line => line.EndsWith("Execute)") || line.EndsWith("[Execute]"))
+                    .Select(line => line.Substring(0, line.LastIndexOf("  "))));
             Game.ClickToolbar();
             Assert.Empty(Game.WindowText());
             Game.ClickToolbar();

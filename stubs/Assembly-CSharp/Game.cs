@@ -33,6 +33,7 @@ namespace KSPStandIn
             plugins.AddRange(assemblies);
             InputLockManager.lockStack.Clear();
             PopupDialog.open = 0;
+            Time.realtimeSinceStartup = 0f;
             GameSettings.ADVANCED_TWEAKABLES = GameSettings.ADDITIONAL_ACTION_GROUPS = false;
         }
 

@@ -365,18 +365,21 @@ namespace UnityEngine
 
         public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent title, GUIStyle style)
         {
-            Within(origin + clientRect.position, () => func(id));
+            origins.Push(origin);
+            origin = origin + clientRect.position;
+            try { func(id); }
+            finally { origin = origins.Pop(); }
             return clientRect;
         }
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
         {
-            scrolls.Push(origin);
+            origins.Push(origin);
             origin = origin + position.position - scrollPosition;
             return scrollPosition;
         }
 
-        public static void EndScrollView() { origin = scrolls.Pop(); }
+        public static void EndScrollView() { origin = origins.Pop(); }
 
         public static void Label(Rect position, string text, GUIStyle style) => Record(position, text, false);
 
@@ -394,15 +397,8 @@ namespace UnityEngine
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DragWindow(Rect position) { }
 
-        static readonly Stack<Vector2> scrolls = new Stack<Vector2>();
-
-        static void Within(Vector2 newOrigin, Action draw)
-        {
-            var saved = origin;
-            origin = newOrigin;
-            try { draw(); }
-            finally { origin = saved; }
-        }
+        /// <summary>The origins of the windows and scroll views that enclose the one being drawn.</summary>
+        static readonly Stack<Vector2> origins = new Stack<Vector2>();
 
         static void Record(Rect position, string text, bool button)
         {
