@@ -220,7 +220,6 @@ namespace UnityEngine
             foreach (var property in properties) values[Shader.PropertyToID(property)] = 0f;
         }
         public bool HasProperty(int id) => values.ContainsKey(id);
-        public float GetFloat(int id) => values[id];
         public void SetFloat(int id, float value) { if (HasProperty(id)) values[id] = value; }
     }
 
