@@ -35,12 +35,12 @@ namespace VABActionGroups
             direction == PreviewDirection.FollowGroup && current == DeploymentState.Extended;
 
         internal static bool ShouldActivateGroup(
-            IEnumerable<(PreviewDirection Direction, DeploymentState Current, string EventName)> bindings)
+            IEnumerable<(PreviewDirection Direction, DeploymentState Current, string Reason)> bindings)
         {
-            // Only bindings without an event name vote. One already-extended follow-group binding
+            // Only bindings without a skip reason vote. One already-extended follow-group binding
             // makes the whole group retract instead of extend.
             foreach (var binding in bindings)
-                if (binding.EventName == null && IsActiveGroupToggle(binding.Direction, binding.Current))
+                if (binding.Reason == null && IsActiveGroupToggle(binding.Direction, binding.Current))
                     return false;
             return true;
         }
