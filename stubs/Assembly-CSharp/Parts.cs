@@ -106,7 +106,6 @@ public sealed class PartModuleList : List<PartModule> { }
 
 public sealed class PartResourceDefinition
 {
-    public string name;
     public bool isVisible = true;
     public float density;
 }
@@ -115,7 +114,6 @@ public sealed class PartResource
 {
     public string resourceName;
     public PartResourceDefinition info;
-    public double amount, maxAmount;
     /// <summary>Whether the resource may flow out of the part.</summary>
     public bool flowState = true;
 }

@@ -15,8 +15,8 @@ namespace KERBALISM
             if (part.Resources[resource] == null)
                 part.Resources.Add(new PartResource
                 {
-                    resourceName = resource, amount = 1.0, maxAmount = 1.0,
-                    info = new PartResourceDefinition { name = resource, isVisible = false, density = 0f }
+                    resourceName = resource,
+                    info = new PartResourceDefinition { isVisible = false, density = 0f }
                 });
             part.Resources[resource].flowState = running;
         }
