@@ -26,9 +26,9 @@ namespace VABActionGroups
                  CurvedSolarPanelAdapter.IsModule(type) ||
                  InterstellarRadiatorAdapter.IsModule(type) ||
                  KerbalismReactorAdapter.IsModule(type) ||
-                 type.FullName == "NearFutureExploration.ModuleDeployableReflector" &&
+                 type.FullName == CompatibilityRules.DeployableReflectorType &&
                      type.Assembly.GetName().Name == "NearFutureExploration" ||
-                 type.FullName == "StagedAnimation.ModuleAnimateGenericExtra" &&
+                 type.FullName == CompatibilityRules.AnimateGenericExtraType &&
                      type.Assembly.GetName().Name == "StagedAnimation");
             // A negative ModuleIndex means the action has no part module, so module enablement is
             // not required.

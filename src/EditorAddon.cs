@@ -189,9 +189,9 @@ namespace VABActionGroups
             if (pointerLocked == enabled) return;
             pointerLocked = enabled;
             if (enabled)
-                InputLockManager.SetControlLock(ControlTypes.EDITOR_MOUSE, "VABActionGroups.Window");
+                InputLockManager.SetControlLock(ControlTypes.EDITOR_MOUSE, EditorCraft.WindowLock);
             else
-                InputLockManager.RemoveControlLock("VABActionGroups.Window");
+                InputLockManager.RemoveControlLock(EditorCraft.WindowLock);
         }
 
         private void OnGUI()

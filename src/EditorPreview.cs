@@ -96,7 +96,7 @@ namespace VABActionGroups
 					alternateTargetLabel = extended ? "On" : "Off";
 				else if (KerbalismReactorAdapter.IsModule(module?.GetType()))
 					alternateTargetLabel = extended ? "Running" : "Stopped";
-				else if (module?.GetType().FullName == "StagedAnimation.ModuleAnimateGenericExtra")
+				else if (module?.GetType().FullName == CompatibilityRules.AnimateGenericExtraType)
 					alternateTargetLabel = extended ? "Animation end" : "Animation start";
 			}
 			// Steps driving the same module share a key; without a module the address owner id is

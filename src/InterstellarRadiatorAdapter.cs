@@ -8,7 +8,7 @@ namespace VABActionGroups {
         /// assembly is ignored.
         /// </summary>
         internal static bool IsModule(Type type) {
-            return type?.FullName == "FNPlugin.Wasteheat.FlatFNRadiator"
+            return type?.FullName == CompatibilityRules.InterstellarRadiatorType
                 && type.Assembly.GetName().Name == "Interstellar";
         }
 
@@ -48,8 +48,8 @@ namespace VABActionGroups {
     internal static class KerbalismReactorAdapter {
         const string ReactorResource = "_Nukereactor";
         internal static bool IsModule(Type type) {
-            return (type?.FullName == "KERBALISM.ProcessController"
-                || type?.FullName == "KERBALISM.ProcessControllerSystemHeat")
+            return (type?.FullName == CompatibilityRules.KerbalismProcessType
+                || type?.FullName == CompatibilityRules.KerbalismSystemHeatProcessType)
                 && type.Assembly.GetName().Name == "Kerbalism";
         }
 
@@ -57,7 +57,7 @@ namespace VABActionGroups {
         /// Returns null when the process can be driven, otherwise the reason it cannot.
         /// </summary>
         internal static string CheckProcess(PartModule module) {
-            if (!UsesReactorResource(module)) return "No verified editor route for this action.";
+            if (!UsesReactorResource(module)) return CompatibilityRules.NoVerifiedRoute;
             object toggle = module.Fields["toggle"]?.GetValue(module);
             if (!(toggle is bool) || !(bool)toggle) return "The fission process cannot be toggled.";
             object broken = module.Fields["broken"]?.GetValue(module);
