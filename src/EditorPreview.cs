@@ -114,14 +114,14 @@ namespace VABActionGroups
 			return PreviewExecution.Run(steps,
 				() => snapshot.IsCurrent() ? EditorCraft.BlockingReason() : "Stopped because the craft changed.",
 				outcome => TryInvoke(outcome, snapshot, set, group, rules),
-				(step, error) => LogError("execute", step.Binding.Binding, error));
+				(step, error) => LogError("execute", step.Command.Binding, error));
 		}
 		private static void TryInvoke(
 			PreviewOutcome<EditorCommand> outcome, CraftSnapshot snapshot, int set,
 			KSPActionGroup group, CompatibilityRules rules)
 		{
 			var step = outcome.Step;
-			var binding = step.Binding.Binding;
+			var binding = step.Command.Binding;
 			// Everything is re-verified against the live craft just before invoking, since earlier
 			// steps ran in between.
 			if (!binding.IsLive() || !binding.IsAssigned(snapshot.Ship, set, group))
@@ -138,7 +138,7 @@ namespace VABActionGroups
 			var module = EditorAdapters.ResolvePreviewModule(binding, out reason);
 			// The module must be the same instance as planned, or the planned target may not
 			// apply.
-			if (reason != null || module != step.Binding.PreviewModule)
+			if (reason != null || module != step.Command.PreviewModule)
 			{
 				outcome.Finish(
 					PreviewStatus.Skipped, reason ?? "The preview module changed.");
@@ -161,7 +161,7 @@ namespace VABActionGroups
 			var targeted = outcomes.Where(outcome => outcome.Status == PreviewStatus.Pending);
 			foreach (var outcome in targeted)
 			{
-				var command = outcome.Step.Binding;
+				var command = outcome.Step.Command;
 				var binding = command.Binding;
 				try
 				{
@@ -190,15 +190,15 @@ namespace VABActionGroups
 		{
 			if (step.SkipReason != null)
 				return SkipPrefix + step.SkipReason;
-			var route = step.Binding.Rule.Route == PreviewRoute.EditorEvent
-				? "Editor event " + step.Binding.Rule.EventName
-				: step.Binding.Rule.Route == PreviewRoute.Direct
+			var route = step.Command.Rule.Route == PreviewRoute.EditorEvent
+				? "Editor event " + step.Command.Rule.EventName
+				: step.Command.Rule.Route == PreviewRoute.Direct
 				? "Editor-compatible action"
-				: step.Binding.PreviewModule is ModuleDeployableRadiator
+				: step.Command.PreviewModule is ModuleDeployableRadiator
 				? "Stock radiator deployment" : "Local editor adapter";
 			var target = step.TargetLabel;
 			// "Already" when the state read at planning equals the target.
-			return route + (step.Binding.Initial == step.Target
+			return route + (step.Command.Initial == step.Target
 				? " · Already " + target.ToLowerInvariant()
 				: " · Target " + target.ToLowerInvariant());
 		}
@@ -206,7 +206,7 @@ namespace VABActionGroups
 		{
 			foreach (var step in steps)
 			{
-				var binding = step.Binding.Binding;
+				var binding = step.Command.Binding;
 				var action = binding.Action;
 				Debug.Log(
 					$"[VAG] {header} {binding.LogIdentity}, " +

@@ -149,8 +149,8 @@ namespace VABActionGroups {
                 EditorPreview.LogPlan("Dry run " + header, plan);
                 // A step with no skip reason is ready when its target differs from the initial
                 // state, otherwise already in target.
-                int ready = plan.Count(step => step.SkipReason == null && !(step.Target == step.Binding.Initial));
-                int alreadyTarget = plan.Count(step => step.SkipReason == null && step.Target == step.Binding.Initial);
+                int ready = plan.Count(step => step.SkipReason == null && !(step.Target == step.Command.Initial));
+                int alreadyTarget = plan.Count(step => step.SkipReason == null && step.Target == step.Command.Initial);
                 int skipped = plan.Count - ready - alreadyTarget;
                 Report = new EditorReport(header, string.Format("Test · {0} assigned", plan.Count),
                     FormatCounts(Present(ready, "ready"), Present(alreadyTarget, "already in target"),
@@ -188,7 +188,7 @@ namespace VABActionGroups {
                     Present(counts[PreviewStatus.Unknown], "unknown")));
             // Keyed by address, so a later outcome for the same address replaces an earlier one.
             foreach (PreviewOutcome<EditorCommand> outcome in results)
-                lastResults[outcome.Step.Binding.Binding.Address] = outcome.Status + ". " + outcome.Reason;
+                lastResults[outcome.Step.Command.Binding.Address] = outcome.Status + ". " + outcome.Reason;
             return counts;
         }
 
@@ -211,7 +211,7 @@ namespace VABActionGroups {
             // there is none.
             UnityEngine.Vector3 midline = ship?.parts?.Count > 0 && ship.parts[0] != null ? ship.parts[0].transform.position : UnityEngine.Vector3.zero;
             foreach (PreviewStep<EditorCommand> step in Plan(bindings, SelectedGroup)) {
-                ActionBinding binding = step.Binding.Binding;
+                ActionBinding binding = step.Command.Binding;
                 float height = binding.Part.transform.position.y - midline.y;
                 string outcome = null;
                 // Outcomes show only while viewing the set and group that last ran.
@@ -220,8 +220,8 @@ namespace VABActionGroups {
                     Part = string.Format("{0} #{1}  ·  {2:+0.00;-0.00;0.00} m", binding.PartTitle, binding.PartIndex + 1, height),
                     Action = binding.ActionTitle, Module = binding.Key.ToString(),
                     Description = EditorPreview.Describe(step), Outcome = outcome,
-                    DirectionChoice = step.Binding.Rule?.AllowsDirectionChoice == true,
-                    Direction = step.Binding.Direction });
+                    DirectionChoice = step.Command.Rule?.AllowsDirectionChoice == true,
+                    Direction = step.Command.Direction });
             }
         }
         List<PreviewStep<EditorCommand>> Plan(IEnumerable<ActionBinding> bindings, int group) {

@@ -6,9 +6,9 @@ namespace VABActionGroups
     /// <summary>One editor action already resolved to its concrete target.</summary>
     internal sealed class PreviewStep<T>
     {
-        internal PreviewStep(T binding, int targetId, DeploymentState target, string skipReason = null, string targetLabel = null)
+        internal PreviewStep(T command, int targetId, DeploymentState target, string skipReason = null, string targetLabel = null)
         {
-            Binding = binding;
+            Command = command;
             TargetId = targetId;
             Target = target;
             // The label defaults to the enum name; Apply lowercases it in the pending message.
@@ -16,7 +16,7 @@ namespace VABActionGroups
             SkipReason = skipReason;
         }
 
-        internal T Binding { get; }
+        internal T Command { get; }
         internal int TargetId { get; }
         internal DeploymentState Target { get; }
         internal string TargetLabel { get; }

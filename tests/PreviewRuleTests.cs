@@ -125,8 +125,8 @@ namespace VABActionGroups.Tests
             int blockedCalls = 0;
             var outcomes = PreviewExecution.Run(steps, () => { blockedCalls++; return null; }, outcome =>
             {
-                if (outcome.Step.Binding == 0) throw new InvalidOperationException();
-                if (outcome.Step.Binding == 1) throw new MissingMethodException();
+                if (outcome.Step.Command == 0) throw new InvalidOperationException();
+                if (outcome.Step.Command == 1) throw new MissingMethodException();
                 outcome.Apply(DeploymentState.Retracted, null, () => { });
             }, (step, error) => { });
             Assert.Equal(new[] { PreviewStatus.Failed, PreviewStatus.Failed, PreviewStatus.Skipped, PreviewStatus.Skipped },
