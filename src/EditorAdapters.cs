@@ -21,7 +21,7 @@ namespace VABActionGroups
                 : binding.Module.GetType();
             // The third-party types are matched by full name and assembly name. A same-named class
             // from another assembly therefore gets no adapter.
-            bool toAdapter = type != null &&
+            bool verifiedType = type != null &&
                 (type.Assembly == typeof(PartModule).Assembly ||
                  CurvedSolarPanelAdapter.IsModule(type) ||
                  InterstellarRadiatorAdapter.IsModule(type) ||
@@ -34,7 +34,7 @@ namespace VABActionGroups
             // not required.
             bool moduleEnabled = binding.ModuleIndex < 0 || IsEnabled(binding.Module);
             var action = binding.Action;
-            var rule = rules.Resolve(binding.Key, toAdapter, DenialReason(binding.Module), action.active,
+            var rule = rules.Resolve(binding.Key, verifiedType, DenialReason(binding.Module), action.active,
                 action.activeEditor, moduleEnabled, !action.advancedTweakable ||
                 GameSettings.ADVANCED_TWEAKABLES, binding.Ambiguous, out reason);
             // Checked after Resolve, so a rule the resolver accepted is still refused while the
@@ -294,18 +294,18 @@ namespace VABActionGroups
                 return;
             }
             bool extend = target == DeploymentState.Extended;
-            var toggle = extend ? KSPActionType.Activate : KSPActionType.Deactivate;
+            var activation = extend ? KSPActionType.Activate : KSPActionType.Deactivate;
             if (rule.Route == PreviewRoute.Direct)
             {
                 // A Toggle direction sends Toggle. Otherwise Activate is sent for Extended and
                 // Deactivate for any other target.
                 var type = rule.Direction == PreviewDirection.Toggle
-                    ? KSPActionType.Toggle : toggle;
+                    ? KSPActionType.Toggle : activation;
                 binding.Action.Invoke(new KSPActionParam(group, type));
             }
             else if (module is ModuleDeployablePart)
             {
-                ((ModuleDeployablePart)module).ControlPanelsWithoutUsingSymmetry(toggle);
+                ((ModuleDeployablePart)module).ControlPanelsWithoutUsingSymmetry(activation);
             }
             else if (module != null && CurvedSolarPanelAdapter.IsModule(module.GetType()))
             {
@@ -313,7 +313,7 @@ namespace VABActionGroups
             }
             else if (module is ModuleWheels.ModuleWheelDeployment)
             {
-                ((ModuleWheels.ModuleWheelDeployment)module).ActionToggle(toggle);
+                ((ModuleWheels.ModuleWheelDeployment)module).ActionToggle(activation);
             }
             else if (module is ModuleLight)
             {

@@ -106,7 +106,7 @@ namespace VABActionGroups {
             ActionBinding target = before.Find(binding => binding.Address.Equals(address)
                 && (binding.EffectiveMask & mask) != 0);
             if (target == null || !CanChooseDirection(target)) return;
-            // One key per set and group pair: with 10 groups, set 2 and group 3 give 23.
+            // One key per set and group pair: with 17 groups, set 2 and group 3 give 37.
             int selection = Set * EditorCraft.Groups.Length + group;
             Dictionary<ActionAddress, PreviewDirection> values;
             if (!directions.TryGetValue(selection, out values)) { values = new Dictionary<ActionAddress, PreviewDirection>(); directions.Add(selection, values); }
@@ -125,9 +125,9 @@ namespace VABActionGroups {
             dirty = true;
         }
         internal void ReloadRules() {
-            string root = Path.Combine(KSPUtil.ApplicationRootPath, "GameData", "VABActionGroups", "PluginData", "Compatibility.txt");
+            string path = Path.Combine(KSPUtil.ApplicationRootPath, "GameData", "VABActionGroups", "PluginData", "Compatibility.txt");
             try {
-                rules = File.Exists(root) ? CompatibilityRules.Parse(File.ReadAllLines(root)) : new CompatibilityRules();
+                rules = File.Exists(path) ? CompatibilityRules.Parse(File.ReadAllLines(path)) : new CompatibilityRules();
                 RulesStatus = rules.OverrideCount == 0 ? "Built-in rules" : rules.OverrideCount + " local rule(s)";
                 dirty = true;
             } catch (Exception error) when (error is IOException || error is InvalidDataException || error is UnauthorizedAccessException) {
@@ -149,7 +149,7 @@ namespace VABActionGroups {
                 EditorPreview.LogPlan("Dry run " + header, plan);
                 // A step with no skip reason is ready when its target differs from the initial
                 // state, otherwise already in target.
-                int ready = plan.Count(step => step.SkipReason == null && !(step.Target == step.Command.Initial));
+                int ready = plan.Count(step => step.SkipReason == null && step.Target != step.Command.Initial);
                 int alreadyTarget = plan.Count(step => step.SkipReason == null && step.Target == step.Command.Initial);
                 int skipped = plan.Count - ready - alreadyTarget;
                 Report = new EditorReport(header, string.Format("Test · {0} assigned", plan.Count),
@@ -236,8 +236,7 @@ namespace VABActionGroups {
         /// it.
         /// </summary>
         bool CanChooseDirection(ActionBinding binding) {
-            string reason;
-            return EditorAdapters.Classify(binding, rules, out reason)?.AllowsDirectionChoice == true;
+            return EditorAdapters.Classify(binding, rules, out _)?.AllowsDirectionChoice == true;
         }
     }
 }

@@ -66,19 +66,19 @@ namespace VABActionGroups
         {
             // First pass records each module's first requested target; any later, different target
             // marks the module opposed. Steps already skipped are ignored in both passes.
-            var conflict = new Dictionary<int, DeploymentState>();
+            var firstTargets = new Dictionary<int, DeploymentState>();
             var opposed = new HashSet<int>();
             foreach (var step in steps)
             {
                 if (step.SkipReason != null)
                     continue;
-                if (conflict.TryGetValue(step.TargetId, out var state))
+                if (firstTargets.TryGetValue(step.TargetId, out var state))
                 {
                     if (state != step.Target)
                         opposed.Add(step.TargetId);
                 }
                 else
-                    conflict.Add(step.TargetId, step.Target);
+                    firstTargets.Add(step.TargetId, step.Target);
             }
             // Every step on an opposed module is skipped, the first one included; otherwise only
             // the first step per module runs. Example: Extended, Extended, Retracted on one module

@@ -118,7 +118,7 @@ void DrawGroups(Rect area){
  y+=32f;
  // Index 1 is "Test", which means dry run. Reordering RunModes would swap the modes.
  SelectBar(new Rect(area.x,y,area.width,27f),RunModes,
-  session.DryRun!=false?1:0,index => session.Post(()=>session.SetDryRun(index==1)));
+  session.DryRun?1:0,index => session.Post(()=>session.SetDryRun(index==1)));
  y+=34f;
  var groupScrollRect=new Rect(area.x,y+20f,area.width,
   Mathf.Max(1f,area.yMax-y-20f));
@@ -133,10 +133,10 @@ void DrawGroups(Rect area){
   new Rect(0,0,contentWidth,session.Counts.Length*28f));
  for(int group=0;group<session.Counts.Length;group++){
   // This copy is needed because a for-loop variable is shared by all lambdas created in the loop.
-  int captured=group;float rowY=group*28f;
+  int rowGroup=group;float rowY=group*28f;
   if(Button(new Rect(0,rowY,contentWidth-68f-49f,24f),
    EditorCraft.GroupName(group),session.SelectedGroup==group?styles.GroupSelected:styles.Group)){
-   Show(Panel.Bindings);session.Post(()=>session.SelectGroup(captured));
+   Show(Panel.Bindings);session.Post(()=>session.SelectGroup(rowGroup));
   }
   int count=session.Counts[group];
   GUI.Label(new Rect(contentWidth-68f-45f,rowY,38f,24f),count.ToString(),styles.SmallCentered);
@@ -144,7 +144,7 @@ void DrawGroups(Rect area){
    styles.Confirm,session.CanExecute&&count>0)){
    Show(Panel.Bindings);
    // The group is selected before it runs so the bindings panel shows the group just run.
-   session.Post(()=>{session.SelectGroup(captured);session.Execute(captured);});
+   session.Post(()=>{session.SelectGroup(rowGroup);session.Execute(rowGroup);});
   }
  }
  GUI.EndScrollView();
