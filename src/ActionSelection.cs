@@ -63,10 +63,10 @@ namespace VABActionGroups
 
     internal static class ActionSelection
     {
-        /// <summary>Step 2 is soft by default; holding Override replaces its Step 1 mask.</summary>
+        /// <summary>A set's mask adds to the default mask; holding Override replaces the default mask.</summary>
         internal static int EffectiveMask(int defaultMask, int setMask, int set, bool overrideDefault)
         {
-            // Set 0 means no Step 2 set is chosen. Example: default mask 0b0011 with set mask
+            // Set 0 means no action set is chosen. Example: default mask 0b0011 with set mask
             // 0b0100 gives 0b0111, or 0b0100 when Override is held.
             if (set == 0)
                 return defaultMask;
